@@ -1,5 +1,4 @@
 using System.Drawing.Drawing2D;
-using SyreVia.Desktop.Core;
 using WinFormsColor = System.Drawing.Color;
 using WinFormsDashStyle = System.Drawing.Drawing2D.DashStyle;
 using WinFormsFontStyle = System.Drawing.FontStyle;
@@ -131,7 +130,7 @@ public sealed class IncomingSessionConfirmDialog : Form
 
         permissionsPanel.Controls.AddRange(new Control[] { _chkControl, _chkClipboard });
 
-        _btnAccept = ErpTheme.CreatePrimaryButton("Accept (30s)", new Point(24, 228), new Size(170, 34), enabled: false);
+        _btnAccept = ErpTheme.CreatePrimaryButton("Accept (30s)", new Point(24, 228), new Size(170, 34), enabled: true);
         _btnAccept.Click += (_, _) =>
         {
             AllowMouseAndKeyboard = _chkControl.Checked;

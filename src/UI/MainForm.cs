@@ -724,6 +724,7 @@ namespace SyreVia.Desktop.UI
                     bool isFixedPasswordActive = _config.EnableUnattendedAccess && !string.IsNullOrWhiteSpace(_config.UnattendedPassword);
                     
                     // Only check manual confirmation if this is NOT unattended access and user enabled the checkbox
+                    bool allowInput = true, allowClipboard = true;
                     if (!isUnattendedAuth && !isFixedPasswordActive && _chkAskConfirmation.Checked)
                     {
                         using var confirmDlg = new IncomingSessionConfirmDialog(viewerName, _lblMyIdDisplay.Text);
@@ -732,7 +733,10 @@ namespace SyreVia.Desktop.UI
                             await _hostClient.DisconnectAllViewersAsync();
                             return;
                         }
+                        allowInput = confirmDlg.AllowMouseAndKeyboard;
+                        allowClipboard = confirmDlg.AllowClipboardAndFilePaste;
                     }
+                    _hostClient.ApplySessionPermissions(allowInput, allowClipboard);
 
                     _lblActiveSessionInfo.Text = "Connected: " + viewerName;
                     _lblActiveSessionInfo.ForeColor = ErpTheme.DarkAccentText;
@@ -827,7 +831,14 @@ namespace SyreVia.Desktop.UI
                         "ws://127.0.0.1:19850/ws/syrevia"
                     };
 
-                foreach (var url in priorityList.Distinct())
+                // SYREVIA_RELAY_URL, where set, stands in for the built-in relays (test machines point it here).
+                var relayOverride = Environment.GetEnvironmentVariable("SYREVIA_RELAY_URL");
+                if (!string.IsNullOrWhiteSpace(relayOverride))
+                {
+                    priorityList = new[] { relayOverride! };
+                }
+
+                foreach (var url in new[] { preferredUrl }.Concat(allowFallback ? priorityList : new string[0]).Distinct())
                 {
                     if (string.IsNullOrWhiteSpace(url))
                     {
@@ -844,7 +855,7 @@ namespace SyreVia.Desktop.UI
                 if (!_hostClient.IsConnected)
                 {
                     SetRelayStatusIndicator("Offline", 0);
-                    _activeRelayUrl = "ws://203.0.113.65/ws/syrevia";
+                    _activeRelayUrl = relayOverride ?? "ws://203.0.113.65/ws/syrevia";
                 }
             }
             finally
@@ -1039,7 +1050,7 @@ namespace SyreVia.Desktop.UI
                     }
                 };
             }
-            var btnOk = ErpTheme.CreatePrimaryButton("Save", new Point(196, 92), new Size(80, 30), false);
+            var btnOk = ErpTheme.CreatePrimaryButton("Save", new Point(196, 92), new Size(80, 30), true);
             btnOk.DialogResult = DialogResult.OK;
             var btnCancel = ErpTheme.CreateNormalButton("Cancel", new Point(286, 92), new Size(80, 30));
             btnCancel.DialogResult = DialogResult.Cancel;

@@ -620,9 +620,9 @@ public sealed class RemoteViewerForm : Form
                             return;
                         }
                         _remoteMachineName = root.TryGetProperty("machineName", out var mEl) ? mEl.GetString() ?? "Remote PC" : "Remote PC";
-                        // After authentication a fixed quality of 92 at full scale is requested,
-                        // while the toolbar label still shows the "Ultra HD" text it started with.
-                        await SendJsonAsync(new { type = "set_quality", jpegQuality = 92L, scale = 1.0 });
+                        // After authentication the "Ultra HD" values that the toolbar label starts
+                        // with are requested: quality 95 at full scale.
+                        await SendJsonAsync(new { type = "set_quality", jpegQuality = 95L, scale = 1.0 });
                         
                         BeginInvoke(new Action(() =>
                         {
