@@ -222,10 +222,10 @@ public sealed class SyreViaHostClient : IDisposable
                     root.TryGetProperty("autoPaste", out var paste) && paste.GetBoolean() && session.AllowInput);
                 break;
             case "request_host_clipboard" when session.AllowClipboard:
-                var files = Win32Engine.GetClipboardCopiedFilesSafe();
+                var files = Win32Engine.GetClipboardCopiedFilesSafe().Where(File.Exists).ToList();
                 if (files.Count > 0)
                 {
-                    foreach (var file in files.Where(File.Exists))
+                    foreach (var file in files)
                     {
                         await session.Peer.SendRawAsync(Win32Engine.EncodeFilePacket(Path.GetFileName(file), File.ReadAllBytes(file)), WebSocketMessageType.Binary, true);
                     }

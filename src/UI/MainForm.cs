@@ -663,8 +663,10 @@ namespace SyreVia.Desktop.UI
 
         private void MinimizeToSystemTray()
         {
-            Hide();
+            // The taskbar flag goes first: changing it recreates the window, which shows it again
+            // where the window was already hidden.
             ShowInTaskbar = false;
+            Hide();
             _trayIcon.Visible = true;
             if (!_shownTrayHint)
             {
