@@ -18,6 +18,7 @@ public abstract class TestBase : IDisposable
 
     protected TestBase()
     {
+        Ui.EnsureStarted();
         Directory.CreateDirectory(Home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
         Environment.SetEnvironmentVariable("SYREVIA_RELAY_URL", EmbeddedLocalRelayServer.DefaultLocalUrl);
@@ -45,23 +46,43 @@ public abstract class TestBase : IDisposable
     }
 }
 
-/// <summary>Runs forms on their own STA thread with a message loop, as the program does.</summary>
+/// <summary>
+/// Runs every form on one STA thread with a message loop, as the program does; Mono's Windows Forms
+/// keeps the async continuations of all forms on the first thread that created a control.
+/// </summary>
 public static class Ui
 {
-    public static T Start<T>(Func<T> create) where T : Form
+    private static readonly Lazy<Control> Loop = new(() =>
     {
-        T? form = null;
-        using var shown = new ManualResetEventSlim();
+        Control? anchor = null;
+        using var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {
-            form = create();
-            form.Shown += (_, _) => shown.Set();
-            Application.Run(form);
+            anchor = new Control();
+            anchor.CreateControl();
+            ready.Set();
+            Application.Run();
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
+        ready.Wait();
+        return anchor!;
+    });
+
+    public static void EnsureStarted() => _ = Loop.Value;
+
+    public static T Start<T>(Func<T> create) where T : Form
+    {
+        using var shown = new ManualResetEventSlim();
+        var form = Get(Loop.Value, () =>
+        {
+            var created = create();
+            created.Shown += (_, _) => shown.Set();
+            created.Show();
+            return created;
+        });
         Assert.True(shown.Wait(30000), "the form was not shown");
-        return form!;
+        return form;
     }
 
     public static void Do(Control control, Action action) => control.Invoke(action);
