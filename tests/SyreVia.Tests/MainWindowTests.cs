@@ -281,4 +281,53 @@ public sealed class MainWindowTests : TestBase
         Assert.True(WaitFor(() => Status(form) == "Online", 10000));
         Assert.True(Ui.Get(form, () => Ui.Field<SyreViaHostClient>(form, "_hostClient").IsConnected));
     }
+    [Fact]
+    public async Task Viewer_ShowsThePartner_SendsInputAndFiles_AndReportsRefusalsAndTheEnd()
+    {
+        var form = StartMainForm();
+        using var host = new SyreViaHostClient("123456789", "111111", string.Empty);
+        var files = new ConcurrentQueue<string>();
+        host.OnIncomingSessionStarted += (_, _) => host.ApplySessionPermissions(true, true);
+        host.OnFileReceivedNotification += files.Enqueue;
+        Assert.True(await host.ConnectAndRegisterAsync(EmbeddedLocalRelayServer.DefaultLocalUrl, false));
+
+        void Connect(string id, string password) => Ui.Do(form, () =>
+        {
+            Ui.Field<TextBox>(form, "_txtPartnerId").Text = id;
+            Ui.Field<TextBox>(form, "_txtPartnerPass").Text = password;
+            Ui.Find<Button>(form, b => b.Text == "Connect").PerformClick();
+        });
+        Connect("123 456 789", "999999");
+        DismissMessage("SyreVia Authentication", "Wrong password");
+        Connect("111 222 333", "111111");
+        DismissMessage("SyreVia Authentication", "not online");
+
+        Connect("123 456 789", "111111");
+        var viewer = (RemoteViewerForm)Ui.WaitForWindow($"SyreVia – {Environment.MachineName} (123 456 789)");
+        var screen = Ui.Field<PictureBox>(viewer, "_screenBox");
+        Assert.True(WaitFor(() => Ui.Get(viewer, () => screen.Image != null)));
+        Assert.False(Ui.Get(form, () => form.Visible));
+
+        void Raise(Control target, string method, EventArgs args) => Ui.Do(viewer, () =>
+            typeof(Control).GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(target, new object[] { args }));
+        var center = Ui.Get(viewer, () => new Point(screen.Width / 2, screen.Height / 2));
+        Raise(screen, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, center.X, center.Y, 0));
+        Raise(viewer, "OnKeyDown", new KeyEventArgs(Keys.A));
+        Assert.True(WaitFor(() => User32Calls().Contains("keybd_event 65 0 0x0 0")));
+        Assert.Contains("mouse_event 0x0002 0 0 0 0", User32Calls());
+
+        Ui.Do(viewer, () => Ui.Field<Panel>(viewer, "_topToolbar").Controls.OfType<Button>().First(b => b.Text == "View Only").PerformClick());
+        Raise(viewer, "OnKeyDown", new KeyEventArgs(Keys.B));
+
+        var dropped = Path.Combine(Home, "dropped.txt");
+        File.WriteAllText(dropped, "from the viewer");
+        Raise(viewer, "OnDragDrop", new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { dropped }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
+        var received = Path.Combine(Win32Engine.GetReceivedFilesDirectory(), "dropped.txt");
+        Assert.True(WaitFor(() => files.Contains(received)));
+        Assert.DoesNotContain("keybd_event 66 0 0x0 0", User32Calls());
+
+        await host.DisconnectAllViewersAsync();
+        DismissMessage("SyreVia Session Ended", "host ended");
+        Assert.True(WaitFor(() => viewer.IsDisposed && Ui.Get(form, () => form.Visible)));
+    }
 }
