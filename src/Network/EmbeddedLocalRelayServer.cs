@@ -17,7 +17,7 @@ public sealed class EmbeddedLocalRelayServer : IDisposable
 {
     public const int Port = 19850;
     public const string DefaultLocalUrl = "ws://127.0.0.1:19850/ws/syrevia";
-    private const string Path = "/ws/syrevia";
+    private const string WebSocketPath = "/ws/syrevia";
     private static readonly TimeSpan HostAnswerTimeout = TimeSpan.FromSeconds(15);
 
     private readonly TcpListener? _listener;
@@ -179,7 +179,7 @@ public sealed class EmbeddedLocalRelayServer : IDisposable
         var lines = headers.ToString().Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
         var key = lines.Skip(1).Select(l => l.Split(new[] { ':' }, 2)).Where(p => p.Length == 2 && p[0].Trim().Equals("Sec-WebSocket-Key", StringComparison.OrdinalIgnoreCase)).Select(p => p[1].Trim()).FirstOrDefault();
         var requestPath = lines.Length > 0 ? lines[0].Split(' ').ElementAtOrDefault(1) : null;
-        if (key == null || requestPath != Path)
+        if (key == null || requestPath != WebSocketPath)
         {
             var notFound = Encoding.ASCII.GetBytes("HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
             await stream.WriteAsync(notFound, 0, notFound.Length);

@@ -212,25 +212,26 @@ public static class ErpTheme
         return grid;
     }
 
-    public static GraphicsPath CreateRoundedRectPath(Rectangle r, int radius)
-    {
-        int d = radius * 2;
-        var path = new GraphicsPath();
-        path.AddArc(r.X, r.Y, d, d, 180, 90);
-        path.AddArc(r.Right - d, r.Y, d, d, 270, 90);
-        path.AddArc(r.Right - d, r.Bottom - d, d, d, 0, 90);
-        path.AddArc(r.X, r.Bottom - d, d, d, 90, 90);
-        path.CloseFigure();
-        return path;
-    }
+    public static GraphicsPath CreateRoundedRectPath(Rectangle r, int radius) => CreateRoundedPath(r, radius, true);
 
-    public static GraphicsPath CreateTopRoundedRectPath(Rectangle r, int radius)
+    /// <summary>Rounded at the top only, for a card's header strip.</summary>
+    public static GraphicsPath CreateTopRoundedRectPath(Rectangle r, int radius) => CreateRoundedPath(r, radius, false);
+
+    private static GraphicsPath CreateRoundedPath(Rectangle r, int radius, bool roundBottom)
     {
         int d = radius * 2;
         var path = new GraphicsPath();
         path.AddArc(r.X, r.Y, d, d, 180, 90);
         path.AddArc(r.Right - d, r.Y, d, d, 270, 90);
-        path.AddLine(r.Right, r.Bottom, r.X, r.Bottom);
+        if (roundBottom)
+        {
+            path.AddArc(r.Right - d, r.Bottom - d, d, d, 0, 90);
+            path.AddArc(r.X, r.Bottom - d, d, d, 90, 90);
+        }
+        else
+        {
+            path.AddLine(r.Right, r.Bottom, r.X, r.Bottom);
+        }
         path.CloseFigure();
         return path;
     }
