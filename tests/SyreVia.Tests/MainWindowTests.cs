@@ -244,6 +244,8 @@ public sealed class MainWindowTests : TestBase
         Assert.False(Ui.Get(form, () => form.Visible));
         ClickMenu(Ui.Field<NotifyIcon>(form, "_trayIcon").ContextMenuStrip, "Open SyreVia");
         Assert.True(Ui.Get(form, () => form.Visible));
+        ClickMenu(Ui.Field<NotifyIcon>(form, "_trayIcon").ContextMenuStrip, "Exit SyreVia");
+        Assert.True(form.IsDisposed);
     }
 
     [Fact]
@@ -316,7 +318,20 @@ public sealed class MainWindowTests : TestBase
         Assert.True(WaitFor(() => User32Calls().Contains("keybd_event 65 0 0x0 0")));
         Assert.Contains("mouse_event 0x0002 0 0 0 0", User32Calls());
 
-        Ui.Do(viewer, () => Ui.Field<Panel>(viewer, "_topToolbar").Controls.OfType<Button>().First(b => b.Text == "View Only").PerformClick());
+        // Ctrl+C: the host copies, and its copied file comes over into the received folder.
+        var hostFile = Path.Combine(Home, "host-copied.txt");
+        File.WriteAllText(hostFile, "from the host");
+        Ui.Do(viewer, () => Clipboard.SetFileDropList(new System.Collections.Specialized.StringCollection { hostFile }));
+        Raise(viewer, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.C));
+        Assert.True(WaitFor(() => File.Exists(Path.Combine(Win32Engine.GetReceivedFilesDirectory(), "host-copied.txt"))));
+        Assert.Contains("keybd_event 67 0 0x0 0", User32Calls());
+
+        // As a user does: bring the auto-hidden toolbar down, then click View Only.
+        Ui.Do(viewer, () =>
+        {
+            typeof(RemoteViewerForm).GetMethod("ShowRdpToolbar", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(viewer, null);
+            Ui.Field<Panel>(viewer, "_topToolbar").Controls.OfType<Button>().First(b => b.Text == "View Only").PerformClick();
+        });
         Raise(viewer, "OnKeyDown", new KeyEventArgs(Keys.B));
 
         var dropped = Path.Combine(Home, "dropped.txt");
