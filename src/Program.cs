@@ -28,11 +28,12 @@ static class Program
             mainForm.Shown += async (_, _) =>
             {
                 // The capture waits 1.2 s after Shown so the window can finish laying out and
-                // painting before it is drawn to the bitmap.
+                // painting before it is copied from the screen (Mono's DrawToBitmap leaves out child
+                // controls, so the windows are copied as they are shown).
                 await Task.Delay(1200);
                 using (var bmp = new System.Drawing.Bitmap(mainForm.Width, mainForm.Height))
                 {
-                    mainForm.DrawToBitmap(bmp, new System.Drawing.Rectangle(0, 0, mainForm.Width, mainForm.Height));
+                    using (var g = System.Drawing.Graphics.FromImage(bmp)) g.CopyFromScreen(mainForm.Location, System.Drawing.Point.Empty, mainForm.Size);
                     bmp.Save(Path.Combine(outDir, "syrevia_main_enhanced.png"), System.Drawing.Imaging.ImageFormat.Png);
                 }
 
@@ -43,7 +44,7 @@ static class Program
                     await Task.Delay(400);
                     using (var bmp = new System.Drawing.Bitmap(confirmDlg.Width, confirmDlg.Height))
                     {
-                        confirmDlg.DrawToBitmap(bmp, new System.Drawing.Rectangle(0, 0, confirmDlg.Width, confirmDlg.Height));
+                        using (var g = System.Drawing.Graphics.FromImage(bmp)) g.CopyFromScreen(confirmDlg.Location, System.Drawing.Point.Empty, confirmDlg.Size);
                         bmp.Save(Path.Combine(outDir, "syrevia_confirm_enhanced.png"), System.Drawing.Imaging.ImageFormat.Png);
                     }
                     confirmDlg.Close();
