@@ -9,8 +9,6 @@ namespace SyreVia.Tests;
 /// <summary>Jobs 1, 3-6, 8 and 10-13 through the main window, as a user works it.</summary>
 public sealed class MainWindowTests : TestBase
 {
-    private readonly ConcurrentBag<Form> _forms = new();
-
     private MainForm StartMainForm(Action<SyreViaConfig>? settings = null)
     {
         if (settings != null)
@@ -20,7 +18,6 @@ public sealed class MainWindowTests : TestBase
             config.Save();
         }
         var form = Ui.Start(() => new MainForm());
-        _forms.Add(form);
         Assert.True(WaitFor(() => Status(form) == "Online"), Status(form) + " " + Ui.Get(form, () => Ui.Field<string>(form, "_activeRelayUrl")));
         return form;
     }
@@ -55,7 +52,8 @@ public sealed class MainWindowTests : TestBase
 
     public override void Dispose()
     {
-        foreach (var form in _forms) Ui.Close(form);
+        // Every window a test opened is closed, a failed test's viewer and message boxes too.
+        foreach (var form in Application.OpenForms.Cast<Form>().Reverse().ToArray()) Ui.Close(form);
         base.Dispose();
     }
 
@@ -320,6 +318,7 @@ public sealed class MainWindowTests : TestBase
 
         // Ctrl+C: the host copies, and its copied file comes over into the received folder.
         var hostFile = Path.Combine(Home, "host-copied.txt");
+        File.Delete(Path.Combine(Win32Engine.GetReceivedFilesDirectory(), "host-copied.txt"));
         File.WriteAllText(hostFile, "from the host");
         Ui.Do(viewer, () => Clipboard.SetFileDropList(new System.Collections.Specialized.StringCollection { hostFile }));
         Raise(viewer, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.C));

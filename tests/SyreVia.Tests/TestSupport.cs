@@ -85,17 +85,15 @@ public static class Ui
         return form;
     }
 
-    public static void Do(Control control, Action action) => control.Invoke(action);
+    // Calls go through the loop's own control: a form's handle is briefly gone while it is recreated.
+    public static void Do(Control control, Action action) => Loop.Value.Invoke(action);
 
-    public static TResult Get<TResult>(Control control, Func<TResult> read) => (TResult)control.Invoke(read);
+    public static TResult Get<TResult>(Control control, Func<TResult> read) => (TResult)Loop.Value.Invoke(read);
 
     /// <summary>Starts an action that may open a modal window, without waiting for it.</summary>
-    public static void Post(Control control, Action action) => control.BeginInvoke(action);
+    public static void Post(Control control, Action action) => Loop.Value.BeginInvoke(action);
 
-    public static void Close(Form form)
-    {
-        if (!form.IsDisposed) form.Invoke(new Action(form.Close));
-    }
+    public static void Close(Form form) => Do(form, () => { if (!form.IsDisposed) form.Close(); });
 
     public static T Field<T>(object owner, string name) =>
         (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
