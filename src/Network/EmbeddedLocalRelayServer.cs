@@ -15,7 +15,7 @@ namespace SyreVia.Desktop.Network;
 /// </summary>
 public sealed class EmbeddedLocalRelayServer : IDisposable
 {
-    public const int Port = 19850;
+    private const int Port = 19850;
     public const string DefaultLocalUrl = "ws://127.0.0.1:19850/ws/syrevia";
     private const string WebSocketPath = "/ws/syrevia";
     private static readonly TimeSpan HostAnswerTimeout = TimeSpan.FromSeconds(15);

@@ -251,7 +251,7 @@ public sealed class SyreViaHostClient : IDisposable
         }
     }
 
-    public static byte[] CaptureScreenFrame(long jpegQuality, double scale)
+    private static byte[] CaptureScreenFrame(long jpegQuality, double scale)
     {
         var bounds = Screen.PrimaryScreen.Bounds;
         using var screen = new Bitmap(bounds.Width, bounds.Height);
