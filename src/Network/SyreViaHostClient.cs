@@ -16,6 +16,7 @@ public sealed class SyreViaHostClient : IDisposable
 {
     private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(5);
     private const int FrameIntervalMs = 100;
+    private static readonly ImageCodecInfo JpegEncoder = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
 
     private readonly string _deskId;
     private readonly ConcurrentDictionary<HostSession, bool> _sessions = new();
@@ -260,13 +261,12 @@ public sealed class SyreViaHostClient : IDisposable
             g.CopyFromScreen(bounds.Location, Point.Empty, bounds.Size);
         }
         var size = new Size(Math.Max(1, (int)(bounds.Width * scale)), Math.Max(1, (int)(bounds.Height * scale)));
-        using var frame = size == bounds.Size ? new Bitmap(screen) : new Bitmap(screen, size);
-        var jpeg = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
+        using var scaled = size == bounds.Size ? null : new Bitmap(screen, size);
         using var parameters = new EncoderParameters(1);
         parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, jpegQuality);
         using var ms = new MemoryStream();
         ms.WriteByte(1);
-        frame.Save(ms, jpeg, parameters);
+        (scaled ?? screen).Save(ms, JpegEncoder, parameters);
         return ms.ToArray();
     }
 
