@@ -12,6 +12,9 @@ public sealed class RelayPeer
 {
     private readonly SemaphoreSlim _sendLock = new(1, 1);
 
+    // One receive runs at a time on a WebSocket, so a peer's reads share one buffer.
+    private readonly byte[] _receiveBuffer = new byte[64 * 1024];
+
     public RelayPeer(WebSocket socket) => Socket = socket;
 
     public WebSocket Socket { get; }
@@ -22,7 +25,7 @@ public sealed class RelayPeer
     /// <summary>The next whole message, or null once the connection is closed or broken.</summary>
     public async Task<(WebSocketMessageType Type, byte[] Data)?> ReceiveMessageAsync(CancellationToken ct = default)
     {
-        var buffer = new byte[64 * 1024];
+        var buffer = _receiveBuffer;
         using var ms = new MemoryStream();
         try
         {
@@ -64,7 +67,7 @@ public sealed class RelayPeer
     /// <summary>Forwards every frame, text or binary, to the other peer until either side closes.</summary>
     public async Task PumpToAsync(RelayPeer other)
     {
-        var buffer = new byte[64 * 1024];
+        var buffer = _receiveBuffer;
         try
         {
             while (true)
