@@ -727,7 +727,7 @@ namespace SyreVia.Desktop.UI
                     
                     // Only check manual confirmation if this is NOT unattended access and user enabled the checkbox
                     bool allowInput = true, allowClipboard = true;
-                    if (!isUnattendedAuth && !isFixedPasswordActive && _chkAskConfirmation.Checked)
+                    if (!(isUnattendedAuth && isFixedPasswordActive) && _chkAskConfirmation.Checked)
                     {
                         using var confirmDlg = new IncomingSessionConfirmDialog(viewerName, _lblMyIdDisplay.Text);
                         if (confirmDlg.ShowDialog(this) != DialogResult.OK || !confirmDlg.Accepted)
@@ -824,9 +824,9 @@ namespace SyreVia.Desktop.UI
                     }
                     : new[]
                     {
-                        "ws://203.0.113.65/ws/syrevia",
-                        "ws://solvebex.example/ws/syrevia",
-                        "ws://203.0.113.65:19850/ws/syrevia",
+                        "wss://203.0.113.65/ws/syrevia",
+                        "wss://solvebex.example/ws/syrevia",
+                        "wss://203.0.113.65:19850/ws/syrevia",
                         "wss://solvebex.example/ws/syrevia",
                         "wss://203.0.113.65/ws/syrevia",
                         "ws://127.0.0.1/ws/syrevia",
@@ -857,7 +857,7 @@ namespace SyreVia.Desktop.UI
                 if (!_hostClient.IsConnected)
                 {
                     SetRelayStatusIndicator("Offline", 0);
-                    _activeRelayUrl = relayOverride ?? "ws://203.0.113.65/ws/syrevia";
+                    _activeRelayUrl = relayOverride ?? "wss://203.0.113.65/ws/syrevia";
                 }
             }
             finally
@@ -1014,7 +1014,8 @@ namespace SyreVia.Desktop.UI
                 using var stream = assembly.GetManifestResourceStream(resourceName) ?? assembly.GetManifestResourceStream("SyreVia.Logo.png");
                 if (stream != null)
                 {
-                    box.Image = Image.FromStream(stream);
+                    using var logo = Image.FromStream(stream);
+                    box.Image = new Bitmap(logo);
                 }
             }
             catch { }

@@ -482,7 +482,11 @@ public sealed class RemoteViewerForm : Form
                 await SendBinaryAsync(packet);
                 UpdateStatusText($"● {_remoteMachineName} ({_targetId})");
             }
-            catch { }
+            catch (Exception ex)
+            {
+                UpdateStatusText($"● {_remoteMachineName} ({_targetId})");
+                MessageBox.Show(this, $"File '{Path.GetFileName(srcPath)}' was not sent:\n{ex.Message}", "SyreVia File Transfer", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
         }
         _screenBox.Focus();
     }
@@ -549,109 +553,115 @@ public sealed class RemoteViewerForm : Form
 
                 if (oversized) continue;
 
-                byte[] payload = ms.ToArray();
-                // A binary payload needs at least the type byte and one data byte; single-byte or
-                // empty binary messages are ignored.
-                if (res.MessageType == WebSocketMessageType.Binary && payload.Length > 1)
+                // A frame or message that cannot be read is skipped, and the session goes on
+                // with the next one.
+                try
                 {
-                    byte type = payload[0];
-                    if (type == 1)
+                    byte[] payload = ms.ToArray();
+                    // A binary payload needs at least the type byte and one data byte; single-byte or
+                    // empty binary messages are ignored.
+                    if (res.MessageType == WebSocketMessageType.Binary && payload.Length > 1)
                     {
-                        // The stream skips the leading type byte so the Bitmap decoder sees only
-                        // the encoded image.
-                        using var stream = new MemoryStream(payload, 1, payload.Length - 1);
-                        using var tempImg = new Bitmap(stream);
-                        // GDI+ keeps the source stream tied to a Bitmap built from it, so a copy
-                        // is made before the stream and temporary image are disposed.
-                        Bitmap bmpClone = new Bitmap(tempImg);
-                        _frameCount++;
-                        _bytesReceivedWindow += payload.Length;
-
-                        // Frame and byte counters reset about once a second; the status label is
-                        // refreshed only on those ticks, not on every frame.
-                        double dt = (DateTime.UtcNow - _lastFpsCalc).TotalSeconds;
-                        string? fpsText = null;
-                        if (dt >= 1.0)
+                        byte type = payload[0];
+                        if (type == 1)
                         {
-                            fpsText = $"● {_remoteMachineName} ({_targetId})";
-                            _frameCount = 0; _bytesReceivedWindow = 0; _lastFpsCalc = DateTime.UtcNow;
+                            // The stream skips the leading type byte so the Bitmap decoder sees only
+                            // the encoded image.
+                            using var stream = new MemoryStream(payload, 1, payload.Length - 1);
+                            using var tempImg = new Bitmap(stream);
+                            // GDI+ keeps the source stream tied to a Bitmap built from it, so a copy
+                            // is made before the stream and temporary image are disposed.
+                            Bitmap bmpClone = new Bitmap(tempImg);
+                            _frameCount++;
+                            _bytesReceivedWindow += payload.Length;
+
+                            // Frame and byte counters reset about once a second; the status label is
+                            // refreshed only on those ticks, not on every frame.
+                            double dt = (DateTime.UtcNow - _lastFpsCalc).TotalSeconds;
+                            string? fpsText = null;
+                            if (dt >= 1.0)
+                            {
+                                fpsText = $"● {_remoteMachineName} ({_targetId})";
+                                _frameCount = 0; _bytesReceivedWindow = 0; _lastFpsCalc = DateTime.UtcNow;
+                            }
+
+                            // The new frame is handed to the UI thread; the previous image is disposed
+                            // only after the PictureBox no longer references it, so painting never
+                            // touches a disposed bitmap.
+                            BeginInvoke(new Action(() =>
+                            {
+                                var oldImg = _screenBox.Image;
+                                _screenBox.Image = bmpClone;
+                                oldImg?.Dispose();
+                                if (fpsText != null) _lblStatus.Text = fpsText;
+                            }));
                         }
-
-                        // The new frame is handed to the UI thread; the previous image is disposed
-                        // only after the PictureBox no longer references it, so painting never
-                        // touches a disposed bitmap.
-                        BeginInvoke(new Action(() =>
+                        else if (type == 2)
                         {
-                            var oldImg = _screenBox.Image;
-                            _screenBox.Image = bmpClone;
-                            oldImg?.Dispose();
-                            if (fpsText != null) _lblStatus.Text = fpsText;
-                        }));
+                            // File packets use the same type-byte framing; the whole payload, type
+                            // byte included, goes to the decoder.
+                            var (fn, fd) = Win32Engine.DecodeFilePacket(payload);
+                            Win32Engine.SaveFileAndSetToWindowsClipboard(fn, fd);
+                        }
+                        continue;
                     }
-                    else if (type == 2)
-                    {
-                        // File packets use the same type-byte framing; the whole payload, type
-                        // byte included, goes to the decoder.
-                        var (fn, fd) = Win32Engine.DecodeFilePacket(payload);
-                        Win32Engine.SaveFileAndSetToWindowsClipboard(fn, fd);
-                    }
-                    continue;
-                }
 
-                if (res.MessageType == WebSocketMessageType.Text)
-                {
-                    using var doc = JsonDocument.Parse(Encoding.UTF8.GetString(payload));
-                    var root = doc.RootElement;
-                    // A missing or null "type" becomes an empty string, which matches no branch
-                    // and so is skipped.
-                    string msgType = root.TryGetProperty("type", out var tEl) ? tEl.GetString() ?? "" : "";
-
-                    if (msgType == "connect_result")
+                    if (res.MessageType == WebSocketMessageType.Text)
                     {
-                        // "success" and "message" are read with GetProperty, so a connect_result
-                        // without them throws and ends the loop through the outer catch.
-                        bool ok = root.GetProperty("success").GetBoolean();
-                        string msg = root.GetProperty("message").GetString() ?? "";
-                        if (!ok)
+                        using var doc = JsonDocument.Parse(Encoding.UTF8.GetString(payload));
+                        var root = doc.RootElement;
+                        // A missing or null "type" becomes an empty string, which matches no branch
+                        // and so is skipped.
+                        string msgType = root.TryGetProperty("type", out var tEl) ? tEl.GetString() ?? "" : "";
+
+                        if (msgType == "connect_result")
                         {
-                            BeginInvoke(new Action(() => { MessageBox.Show(this, msg, "SyreVia Authentication", MessageBoxButtons.OK, MessageBoxIcon.Warning); Close(); }));
-                            // Returning stops receiving; the form closes on the UI thread after
-                            // the message box is dismissed.
+                            // "success" and "message" are read with GetProperty, so a connect_result
+                            // without them throws and is skipped like any message that cannot be read.
+                            bool ok = root.GetProperty("success").GetBoolean();
+                            string msg = root.GetProperty("message").GetString() ?? "";
+                            if (!ok)
+                            {
+                                BeginInvoke(new Action(() => { MessageBox.Show(this, msg, "SyreVia Authentication", MessageBoxButtons.OK, MessageBoxIcon.Warning); Close(); }));
+                                // Returning stops receiving; the form closes on the UI thread after
+                                // the message box is dismissed.
+                                return;
+                            }
+                            _remoteMachineName = root.TryGetProperty("machineName", out var mEl) ? mEl.GetString() ?? "Remote PC" : "Remote PC";
+                            // After authentication the "Ultra HD" values that the toolbar label starts
+                            // with are requested: quality 95 at full scale.
+                            await SendJsonAsync(new { type = "set_quality", jpegQuality = 95L, scale = 1.0 });
+                        
+                            BeginInvoke(new Action(() =>
+                            {
+                                Text = $"SyreVia – {_remoteMachineName} ({_targetId})";
+                                _lblStatus.Text = $"● {_remoteMachineName} ({_targetId})";
+                                _lblStatus.ForeColor = Color.FromArgb(74, 222, 128);
+                                OnConnectionSucceeded?.Invoke();
+                                _screenBox.Focus();
+                            }));
+                        }
+                        else if (msgType == "clipboard_text")
+                        {
+                            Win32Engine.SetClipboardTextSafe(root.GetProperty("text").GetString() ?? "");
+                        }
+                        else if (msgType == "chat_msg")
+                        {
+                            string sender = root.TryGetProperty("sender", out var sEl) ? sEl.GetString() ?? "Partner" : "Partner";
+                            string text = root.GetProperty("text").GetString() ?? "";
+                            // An incoming chat message opens the drawer if it is hidden so the message
+                            // is not missed.
+                            BeginInvoke(new Action(() => { if (!_chatDrawer.Visible) _chatDrawer.Visible = true; AppendChat(sender, text); }));
+                        }
+                        else if (msgType == "session_ended")
+                        {
+                            string reason = root.TryGetProperty("reason", out var rEl) ? rEl.GetString() ?? "Session ended." : "Session ended.";
+                            BeginInvoke(new Action(() => { MessageBox.Show(this, reason, "SyreVia Session Ended", MessageBoxButtons.OK, MessageBoxIcon.Information); Close(); }));
                             return;
                         }
-                        _remoteMachineName = root.TryGetProperty("machineName", out var mEl) ? mEl.GetString() ?? "Remote PC" : "Remote PC";
-                        // After authentication the "Ultra HD" values that the toolbar label starts
-                        // with are requested: quality 95 at full scale.
-                        await SendJsonAsync(new { type = "set_quality", jpegQuality = 95L, scale = 1.0 });
-                        
-                        BeginInvoke(new Action(() =>
-                        {
-                            Text = $"SyreVia – {_remoteMachineName} ({_targetId})";
-                            _lblStatus.Text = $"● {_remoteMachineName} ({_targetId})";
-                            _lblStatus.ForeColor = Color.FromArgb(74, 222, 128);
-                            OnConnectionSucceeded?.Invoke();
-                            _screenBox.Focus();
-                        }));
-                    }
-                    else if (msgType == "clipboard_text")
-                    {
-                        Win32Engine.SetClipboardTextSafe(root.GetProperty("text").GetString() ?? "");
-                    }
-                    else if (msgType == "chat_msg")
-                    {
-                        string sender = root.TryGetProperty("sender", out var sEl) ? sEl.GetString() ?? "Partner" : "Partner";
-                        string text = root.GetProperty("text").GetString() ?? "";
-                        // An incoming chat message opens the drawer if it is hidden so the message
-                        // is not missed.
-                        BeginInvoke(new Action(() => { if (!_chatDrawer.Visible) _chatDrawer.Visible = true; AppendChat(sender, text); }));
-                    }
-                    else if (msgType == "session_ended")
-                    {
-                        string reason = root.TryGetProperty("reason", out var rEl) ? rEl.GetString() ?? "Session ended." : "Session ended.";
-                        BeginInvoke(new Action(() => { MessageBox.Show(this, reason, "SyreVia Session Ended", MessageBoxButtons.OK, MessageBoxIcon.Information); Close(); }));
-                        return;
                     }
                 }
+                catch { }
             }
         }
         catch { } 

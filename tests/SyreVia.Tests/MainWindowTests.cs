@@ -149,6 +149,15 @@ public sealed class MainWindowTests : TestBase
             await viewer.NextBinaryAsync(1);
         }
 
+        // The session password stays valid in fixed mode, but it still asks first.
+        using (var viewer = await RawViewer.ConnectAsync(kept.DeskId, Ui.Get(form, () => Ui.Field<string>(form, "_sessionPassword"))))
+        {
+            await viewer.NextTextAsync("connect_result");
+            var dialog = Ui.WaitForWindow("Remote Support Request");
+            Ui.Do(dialog, () => Ui.All(dialog).OfType<Button>().First(b => b.Text == "Reject").PerformClick());
+            await viewer.NextTextAsync("session_ended");
+        }
+
         Ui.Do(form, () => Ui.Field<CheckBox>(form, "_chkFixedPassword").Checked = false);
         Assert.Equal("(6-Digit Numeric)", Ui.Get(form, () => Ui.Field<string>(caption, "_regularText")));
         Assert.False(SyreViaConfig.LoadOrCreate().EnableUnattendedAccess);
@@ -340,6 +349,11 @@ public sealed class MainWindowTests : TestBase
         Assert.True(WaitFor(() => files.Contains(received)));
         Assert.DoesNotContain("keybd_event 66 0 0x0 0", User32Calls());
 
+        // A corrupt frame and a malformed message are skipped: the viewer still hears the end.
+        var session = ((System.Collections.IDictionary)typeof(SyreViaHostClient).GetField("_sessions", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(host)!).Keys.Cast<object>().Single();
+        var peer = (RelayPeer)session.GetType().GetProperty("Peer")!.GetValue(session)!;
+        await peer.SendRawAsync(new byte[] { 1, 0, 0 }, System.Net.WebSockets.WebSocketMessageType.Binary, true);
+        await peer.SendJsonAsync(new { type = "clipboard_text" });
         await host.DisconnectAllViewersAsync();
         DismissMessage("SyreVia Session Ended", "host ended");
         Assert.True(WaitFor(() => viewer.IsDisposed && Ui.Get(form, () => form.Visible)));
