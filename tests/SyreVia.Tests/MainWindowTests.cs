@@ -261,7 +261,7 @@ public sealed class MainWindowTests : TestBase
         var bin = Path.Combine(Home, "bin");
         var opened = Path.Combine(Home, "opened.txt");
         Directory.CreateDirectory(bin);
-        File.WriteAllText(Path.Combine(bin, "explorer.exe"), $"#!/bin/sh\necho \"$@\" > '{opened}'\n");
+        File.WriteAllText(Path.Combine(bin, "explorer.exe"), $"#!/bin/sh\necho \"$@\" > '{opened}.part' && mv '{opened}.part' '{opened}'\n");
         System.Diagnostics.Process.Start("chmod", $"+x {bin}/explorer.exe").WaitForExit();
         var path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
