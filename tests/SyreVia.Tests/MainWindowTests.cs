@@ -350,7 +350,7 @@ public sealed class MainWindowTests : TestBase
         Assert.DoesNotContain("keybd_event 66 0 0x0 0", User32Calls());
 
         // A corrupt frame and a malformed message are skipped: the viewer still hears the end.
-        var session = ((System.Collections.IDictionary)typeof(SyreViaHostClient).GetField("_sessions", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(host)!).Keys.Cast<object>().Single();
+        var session = Ui.Field<System.Collections.IDictionary>(host, "_sessions").Keys.Cast<object>().Single();
         var peer = (RelayPeer)session.GetType().GetProperty("Peer")!.GetValue(session)!;
         await peer.SendRawAsync(new byte[] { 1, 0, 0 }, System.Net.WebSockets.WebSocketMessageType.Binary, true);
         await peer.SendJsonAsync(new { type = "clipboard_text" });
