@@ -164,7 +164,6 @@ public sealed class RemoteViewerForm : Form
 
         var btnFull = CreateStylishRdpButton("⛶", new Point(588, 5), new Size(26, 26), RdpBtnIdle);
         toolTip.SetToolTip(btnFull, "Toggle Fullscreen");
-        // Lines go above numbered lines. Prioritize least obvious first.
         btnFull.Click += (_, _) => ToggleFullScreen();
 
         var btnClose = CreateStylishRdpButton("✕", new Point(618, 5), new Size(26, 26), Color.FromArgb(220, 38, 38), isDanger: true);
