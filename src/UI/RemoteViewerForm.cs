@@ -595,7 +595,7 @@ public sealed class RemoteViewerForm : Form
                                 if (fpsText != null) _lblStatus.Text = fpsText;
                             }));
                         }
-                        else if (type == 2)
+                        else if (type == Win32Engine.FilePacketType)
                         {
                             // File packets use the same type-byte framing; the whole payload, type
                             // byte included, goes to the decoder.
