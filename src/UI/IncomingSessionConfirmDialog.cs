@@ -1,12 +1,3 @@
-using System.Drawing.Drawing2D;
-using WinFormsColor = System.Drawing.Color;
-using WinFormsDashStyle = System.Drawing.Drawing2D.DashStyle;
-using WinFormsFontStyle = System.Drawing.FontStyle;
-using WinFormsStringFormat = System.Drawing.StringFormat;
-using WinFormsSystemFonts = System.Drawing.SystemFonts;
-using WinFormsColorTranslator = System.Drawing.ColorTranslator;
-using WinFormsSystemIcons = System.Drawing.SystemIcons;
-
 namespace SyreVia.Desktop.UI;
 
 public sealed class IncomingSessionConfirmDialog : Form
@@ -31,7 +22,7 @@ public sealed class IncomingSessionConfirmDialog : Form
         FormBorderStyle = FormBorderStyle.None;
         StartPosition = FormStartPosition.CenterScreen;
         TopMost = true;
-        BackColor = WinFormsColor.White;
+        BackColor = Color.White;
         Font = ErpTheme.CreateFont(9.5f);
         var icon = ErpTheme.LoadAppIcon();
         if (icon != null)
@@ -53,7 +44,7 @@ public sealed class IncomingSessionConfirmDialog : Form
         var lblTitleBar = new Label
         {
             Text = "Remote Support Confirmation",
-            Font = ErpTheme.CreateFont(10f, WinFormsFontStyle.Bold),
+            Font = ErpTheme.CreateFont(10f, FontStyle.Bold),
             ForeColor = ErpTheme.AccentForeground,
             AutoSize = true,
             Location = new Point(38, 9),
@@ -69,7 +60,7 @@ public sealed class IncomingSessionConfirmDialog : Form
             FlatStyle = FlatStyle.Flat,
             BackColor = ErpTheme.AccentColor,
             ForeColor = ErpTheme.AccentForeground,
-            Font = ErpTheme.CreateFont(9.5f, WinFormsFontStyle.Bold),
+            Font = ErpTheme.CreateFont(9.5f, FontStyle.Bold),
             Cursor = Cursors.Hand,
         };
         btnCloseTitle.FlatAppearance.BorderSize = 0;
@@ -84,7 +75,7 @@ public sealed class IncomingSessionConfirmDialog : Form
         var lblPrompt = new Label
         {
             Text = "Allow Remote Connection?",
-            Font = ErpTheme.CreateFont(12f, WinFormsFontStyle.Bold),
+            Font = ErpTheme.CreateFont(12f, FontStyle.Bold),
             ForeColor = ErpTheme.DarkAccentText,
             Location = new Point(24, 52),
             AutoSize = true,
