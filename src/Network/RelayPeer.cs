@@ -25,19 +25,18 @@ public sealed class RelayPeer
     /// <summary>The next whole message, or null once the connection is closed or broken.</summary>
     public async Task<(WebSocketMessageType Type, byte[] Data)?> ReceiveMessageAsync(CancellationToken ct = default)
     {
-        var buffer = _receiveBuffer;
         using var ms = new MemoryStream();
         try
         {
             WebSocketReceiveResult res;
             do
             {
-                res = await Socket.ReceiveAsync(new ArraySegment<byte>(buffer), ct);
+                res = await Socket.ReceiveAsync(new ArraySegment<byte>(_receiveBuffer), ct);
                 if (res.MessageType == WebSocketMessageType.Close)
                 {
                     return null;
                 }
-                ms.Write(buffer, 0, res.Count);
+                ms.Write(_receiveBuffer, 0, res.Count);
             }
             while (!res.EndOfMessage);
             return (res.MessageType, ms.ToArray());
@@ -67,17 +66,16 @@ public sealed class RelayPeer
     /// <summary>Forwards every frame, text or binary, to the other peer until either side closes.</summary>
     public async Task PumpToAsync(RelayPeer other)
     {
-        var buffer = _receiveBuffer;
         try
         {
             while (true)
             {
-                var res = await Socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                var res = await Socket.ReceiveAsync(new ArraySegment<byte>(_receiveBuffer), CancellationToken.None);
                 if (res.MessageType == WebSocketMessageType.Close)
                 {
                     return;
                 }
-                await other.SendRawAsync(buffer, res.MessageType, res.EndOfMessage, res.Count);
+                await other.SendRawAsync(_receiveBuffer, res.MessageType, res.EndOfMessage, res.Count);
             }
         }
         catch (Exception ex) when (ex is WebSocketException or IOException or ObjectDisposedException)
