@@ -260,14 +260,13 @@ public sealed class RemoteViewerForm : Form
 
     private static ContextMenuStrip CreateDarkContextMenu()
     {
-        var menu = new ContextMenuStrip
+        return new ContextMenuStrip
         {
             BackColor = Color.FromArgb(24, 24, 28),
             ForeColor = Color.White,
             Font = ErpTheme.CreateFont(8.75f, FontStyle.Regular),
             ShowImageMargin = false
         };
-        return menu;
     }
 
     private static Button CreateStylishRdpButton(string text, Point location, Size size, Color baseColor, bool isDanger = false)
