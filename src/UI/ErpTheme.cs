@@ -137,9 +137,9 @@ public static class ErpTheme
             }
             else
             {
-                using var back1 = CreateRoundedRectPath(new Rectangle(x, y, s * 2 / 3, s * 2 / 3), 3);
+                using var rear = CreateRoundedRectPath(new Rectangle(x, y, s * 2 / 3, s * 2 / 3), 3);
                 using var front = CreateRoundedRectPath(new Rectangle(x + s / 3, y + s / 3, s * 2 / 3, s * 2 / 3), 3);
-                g.DrawPath(pen, back1);
+                g.DrawPath(pen, rear);
                 using (var fill = new SolidBrush(back)) g.FillPath(fill, front);
                 g.DrawPath(pen, front);
             }
